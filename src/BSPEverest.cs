@@ -2575,6 +2575,11 @@ namespace Obdalia.Int.Platform.BSPEverest
             _LogMgr.LogMessage(sMessage);
         }
 
+        private void LogMethodStarted(string sMethodName)
+        {
+            LogTrace(sMethodName + " started");
+        }
+
         private string MaskedRequestXml(XmlNode xmlRequest)
         {
             // Password parameter values are hidden before the request is written to the log
