@@ -1,0 +1,51 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Xml;
+using Obdalia.Int.Platform.BSPEverest;
+
+namespace BSPEverest.Tests
+{
+    /// <summary>
+    /// Each test gets its own copy of DEMO.xml in a fresh temporary folder and its own plug-in.
+    /// </summary>
+    public abstract class PluginTest : IDisposable
+    {
+        protected readonly string Folder = Path.Combine(Path.GetTempPath(), "bspeverest-" + Guid.NewGuid().ToString("N"));
+        protected readonly Obdalia.Int.Platform.BSPEverest.BSPEverest Plugin = new Obdalia.Int.Platform.BSPEverest.BSPEverest();
+
+        protected PluginTest()
+        {
+            Directory.CreateDirectory(Folder);
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "DEMO.xml"), Path.Combine(Folder, "DEMO.xml"));
+        }
+
+        public void Dispose()
+        {
+            Plugin.Disconnect();
+            Directory.Delete(Folder, true);
+        }
+
+        /// <summary>
+        /// A platform request holding the parameters, each a (name, inner XML) pair.
+        /// </summary>
+        protected static XmlElement Request(params (string sName, string sValue)[] parameters)
+        {
+            XmlDocument doc = new XmlDocument();
+            doc.LoadXml("<TcBspFrameworkRequest><RequestData Mode=\"Xml\"><Parameters>"
+                + string.Concat(parameters.Select(p => $"<Parameter Type=\"Test\" Name=\"{p.sName}\">{p.sValue}</Parameter>"))
+                + "</Parameters></RequestData></TcBspFrameworkRequest>");
+            return doc.DocumentElement;
+        }
+
+        protected XmlNode Connect(string sPassword = "demo")
+        {
+            return Plugin.Connect(Request(("SQLDATABASECONNECTION.SERVERNAME", Folder), ("Company Code", "DEMO"), ("EVERESTUSERNAME", "admin"), ("Everest Password", sPassword)));
+        }
+
+        protected static string[] Texts(XmlNode xmlResponse, string sXPath)
+        {
+            return xmlResponse.SelectNodes(sXPath).Cast<XmlNode>().Select(x => x.InnerText).ToArray();
+        }
+    }
+}
