@@ -260,7 +260,7 @@ namespace Obdalia.Int.Platform.BSPEverest
         #region XPaths
         private const string EVEREST_ERROR_MESSAGE = @"//ErrorDetails/ErrorMessage";
         private const string EVEREST_ERROR_CODE = @"//ErrorDetails/ErrorCode";
-        private const string EVEREST_CUSTOMER = @"//CustomerCode";
+        private const string EVEREST_CUSTOMER = @".//CustomerCode";
         #endregion
 
         #region Import Document Types
@@ -772,7 +772,7 @@ namespace Obdalia.Int.Platform.BSPEverest
                 try
                 {
                     //remove unneeded XML Nodes
-                    XmlNode xNode = RemoveAcctId(xmlTxn.SelectSingleNode("//ConvertPurchase"));
+                    XmlNode xNode = RemoveAcctId(xmlTxn.SelectSingleNode(".//ConvertPurchase"));
 
                     ConvertPurchaseOrder(xNode, xmlR, sTxnType, DoSalesOrderConversion(xmlTxn));
                 }
@@ -803,7 +803,7 @@ namespace Obdalia.Int.Platform.BSPEverest
                 try
                 {
                     //remove unneeded XML Nodes
-                    XmlNode xNode = RemoveAcctId(xmlTxn.SelectSingleNode("//ConvertPurchase"));
+                    XmlNode xNode = RemoveAcctId(xmlTxn.SelectSingleNode(".//ConvertPurchase"));
                     ConvertPurchaseOrder(xNode, xmlR, sTxnType, true);
                 }
                 catch (Exception ex)
@@ -850,6 +850,13 @@ namespace Obdalia.Int.Platform.BSPEverest
             {
                 // Shipment node exists, attempt to add tracking nodes
                 AddTrackingNumbers(xmlTxn.SelectSingleNode("//Shipment"), xmlResponse);
+            }
+
+            // After the tracking step the linked sales order is committed and converted into a
+            // sales invoice, when the caller asks for it.
+            if (bDoSalesOrderConversion)
+            {
+                ConvertSalesOrder(xmlTxn, xmlResponse);
             }
         }
 
@@ -1132,7 +1139,7 @@ namespace Obdalia.Int.Platform.BSPEverest
         {
             bool bDoSalesOrderConversion = false;
 
-            XmlNode node = xmlTxn.SelectSingleNode("//ConvertPurchase/PurchaseConversion");
+            XmlNode node = xmlTxn.SelectSingleNode(".//ConvertPurchase/PurchaseConversion");
             if (node != null)
             {
                 // Only the exact text "YES" turns conversion on. "yes" or "Y" leave it off.
@@ -1141,38 +1148,37 @@ namespace Obdalia.Int.Platform.BSPEverest
                     bDoSalesOrderConversion = true;
                 }
 
-                // The flag element is removed after it is read. RemoveChild requires it to be a
-                // direct child of xmlTxn and throws otherwise.
-                xmlTxn.RemoveChild(node);
+                // The flag element is removed from its ConvertPurchase parent after it is read.
+                node.ParentNode.RemoveChild(node);
             }
 
             return bDoSalesOrderConversion;
         }
 
         /// <summary>
-        /// Returns whether a ShipToCode exists anywhere in the request. When it does, the
+        /// Returns whether a ShipToCode exists anywhere in the transaction. When it does, the
         /// ShipToAddress under the first child is removed as a side effect, so ShipToAddress must
         /// sit directly there.
         /// </summary>
         private bool HasShipToCode(XmlNode xmlTxn)
         {
-            if(xmlTxn.SelectSingleNode("//ShipToCode") == null)
+            if(xmlTxn.SelectSingleNode(".//ShipToCode") == null)
             {
                 return false;
             }
 
-            xmlTxn.FirstChild.RemoveChild(xmlTxn.SelectSingleNode("//ShipToAddress"));
+            xmlTxn.FirstChild.RemoveChild(xmlTxn.SelectSingleNode(".//ShipToAddress"));
             return true;
         }
 
         /// <summary>
-        /// Creates the first Address in the request as a customer shipping address. It returns a
+        /// Creates the first Address in the transaction as a customer shipping address. It returns a
         /// copy of the transaction with the new ShipToCode placed right after CustomerCode and the
         /// inline ShipToAddress removed. The original node is left unchanged.
         /// </summary>
         private XmlNode ExportAddress(XmlNode xmlTxn)
         {
-            XmlNode xAddress = xmlTxn.SelectSingleNode("//Address");
+            XmlNode xAddress = xmlTxn.SelectSingleNode(".//Address");
             XmlDocument rawResponse = new XmlDocument();
             XmlDocument xDoc = new XmlDocument();
 
@@ -2474,7 +2480,7 @@ namespace Obdalia.Int.Platform.BSPEverest
                 }
                 try
                 {
-                    poNum = xmlRequest.SelectSingleNode("//CustomerPONo").InnerText;
+                    poNum = xmlRequest.SelectSingleNode(".//CustomerPONo").InnerText;
                 }
                 catch
                 {
@@ -2508,8 +2514,13 @@ namespace Obdalia.Int.Platform.BSPEverest
                 // The synthetic request carries only a DOCUMENTTYPE parameter. Every transaction
                 // of that type is listed, with no account, number or date filter.
                 XmlNode responseXmlNode = GenerateTransactionSyncRequestXml(transactionType);
+                // The inner list writes a response of its own, which empties the status list. The
+                // statuses of the export written so far are put back after it.
+                List<XmlNode> exportStatuses = new List<XmlNode>(_ResponseStatusList);
+                XmlNode transactionList = GetTransactionList(responseXmlNode, true);
+                _ResponseStatusList = exportStatuses;
                 //comparing transactions by retreived PO numbers.
-                foreach(XmlNode transactionSync in GetTransactionList(responseXmlNode, true).SelectNodes($"//ResponseData/Transactions/Transactions"))
+                foreach(XmlNode transactionSync in transactionList.SelectNodes($"//ResponseData/Transactions/Transactions"))
                 {
                     // The dictionary is keyed on the TransactionID parsed as an int. A non-numeric
                     // id, or the same id appearing twice, throws. Either case is reported only as
@@ -2627,7 +2638,7 @@ namespace Obdalia.Int.Platform.BSPEverest
         private XmlNode RemoveAcctId(XmlNode xmlTxn)
         {
             // Removes the AccountID element from the ConvertPurchase XML, as it is not accepted by the Convert Tx
-            string sAcctId = xmlTxn.SelectSingleNode("//AccountID").InnerText;
+            string sAcctId = xmlTxn.SelectSingleNode(".//AccountID").InnerText;
             string sNoAcctId = xmlTxn.OuterXml.Replace("<AccountID>" + sAcctId + "</AccountID>", "");
 
             XmlDocument xDoc = new XmlDocument();

@@ -43,6 +43,14 @@ namespace BSPEverest.Tests
             return Plugin.Connect(Request(("SQLDATABASECONNECTION.SERVERNAME", Folder), ("Company Code", "DEMO"), ("EVERESTUSERNAME", "admin"), ("Everest Password", sPassword)));
         }
 
+        /// <summary>
+        /// Imports the documents of the keys and answers the ResponseData element.
+        /// </summary>
+        protected XmlNode Import(params string[] keys)
+        {
+            return Plugin.ImportTransactions(Request(("TRANSACTIONKEY", "<Keys>" + string.Concat(keys.Select(k => $"<Value>{k}</Value>")) + "</Keys>")))["ResponseData"];
+        }
+
         protected static string[] Texts(XmlNode xmlResponse, string sXPath)
         {
             return xmlResponse.SelectNodes(sXPath).Cast<XmlNode>().Select(x => x.InnerText).ToArray();
