@@ -619,7 +619,10 @@ namespace Obdalia.Int.Platform.BSPEverest
             {
                 LogTrace(string.Format(MSG_LOG_FRAMEWORK_REQUEST, MaskedRequestXml(xmlRequest)));
 
+                // Every imported document is added as its own Transaction under one Transactions
+                // element of this document.
                 XmlDocument xmlDoc = new XmlDocument();
+                xmlDoc.AppendChild(xmlDoc.CreateElement(XML_ELEMENT_TRANSACTIONS));
 
                 InitializeTransactionVars();
                 SetUpRequest(xmlRequest);
@@ -630,19 +633,19 @@ namespace Obdalia.Int.Platform.BSPEverest
                 // least once on this instance.
                 if (_InvoiceTxnIds.Count > 0)
                 {
-                    xmlDoc.AppendChild(xmlDoc.ImportNode(ImportSalesInvoices(), true));
+                    ImportSalesInvoices(xmlDoc);
                 }
                 if (_PurchaseOrderTxnIds.Count > 0)
                 {
-                    xmlDoc.AppendChild(xmlDoc.ImportNode(ImportPurchaseOrders(), true));
+                    ImportPurchaseOrders(xmlDoc);
                 }
                 if (_ASN_SOTxnIds.Count > 0)
                 {
-                    xmlDoc.AppendChild(xmlDoc.ImportNode(ImportASNSOs(), true));
+                    ImportASNSOs(xmlDoc);
                 }
                 if (_ASN_InvTxnIds.Count > 0)
                 {
-                    xmlDoc.AppendChild(xmlDoc.ImportNode(ImportASNInvs(), true));
+                    ImportASNInvs(xmlDoc);
                 }
 
                 return WriteFrameworkResponseXml(xmlDoc.DocumentElement, RESPONSE_DATA_MODE_XML, TransactionMode.Import);
@@ -1208,10 +1211,9 @@ namespace Obdalia.Int.Platform.BSPEverest
         #endregion
 
         #region Import Transaction Functions
-        private XmlNode ImportSalesInvoices()
+        private void ImportSalesInvoices(XmlDocument xmlOutput)
         {
             //Setup
-            XmlDocument xmlOutput = new XmlDocument();
             eoManualDocument eoMD = new eoManualDocument();
 
             //Retrieve input from XML for searching
@@ -1237,15 +1239,12 @@ namespace Obdalia.Int.Platform.BSPEverest
                 WriteStatusElement(XML_FRAMEWORK_STATUS_SEVERITY_INFORMATION, "Sales Invoice imported successfully");
 
             }
-
-            return xmlOutput.DocumentElement;
         }
 
         //ASN Sales Order 88
-        private XmlNode ImportASNSOs()
+        private void ImportASNSOs(XmlDocument xmlOutput)
         {
             //Setup
-            XmlDocument xmlOutput = new XmlDocument();
             eoSalesDocument eoSD = new eoSalesDocument();
 
             //Retrieve input from XML for searching
@@ -1268,15 +1267,12 @@ namespace Obdalia.Int.Platform.BSPEverest
                 WriteStatusElement(XML_FRAMEWORK_STATUS_SEVERITY_INFORMATION, "ASN imported successfully");
 
             }
-
-            return xmlOutput.DocumentElement;
         }
 
         //ASN Sales Invoice 99
-        private XmlNode ImportASNInvs()
+        private void ImportASNInvs(XmlDocument xmlOutput)
         {
             //Setup
-            XmlDocument xmlOutput = new XmlDocument();
             eoSalesDocument eoSD = new eoSalesDocument();
 
             //Retrieve input from XML for searching
@@ -1299,14 +1295,11 @@ namespace Obdalia.Int.Platform.BSPEverest
                 WriteStatusElement(XML_FRAMEWORK_STATUS_SEVERITY_INFORMATION, "ASN imported successfully");
 
             }
-
-            return xmlOutput.DocumentElement;
         }
 
-        private XmlNode ImportPurchaseOrders()
+        private void ImportPurchaseOrders(XmlDocument xmlOutput)
         {
             //Setup
-            XmlDocument xmlOutput = new XmlDocument();
             eoPurchaseDocument eoPD = new eoPurchaseDocument();
 
             //Retrieve input from XML for searching
@@ -1325,14 +1318,12 @@ namespace Obdalia.Int.Platform.BSPEverest
 
                 WriteStatusElement(XML_FRAMEWORK_STATUS_SEVERITY_INFORMATION, "Purchase Order imported successfully");
             }
-
-            return xmlOutput.DocumentElement;
         }
 
         /// <summary>
-        /// Builds the Transaction wrapper for one imported document. The key is the type code, a
-        /// dash and the id, for example "99-12345". This is the same form that
-        /// ParseTransactionKeyValues accepts.
+        /// Adds the Transaction wrapper for one imported document to the document's root element.
+        /// The key is the type code, a dash and the id, for example "99-12345". This is the same
+        /// form that ParseTransactionKeyValues accepts.
         /// </summary>
         private XmlNode CreateTransactionNode(XmlDocument xmlTransactions, string sTxnId, string sDocType)
         {
@@ -1346,7 +1337,7 @@ namespace Obdalia.Int.Platform.BSPEverest
 
             xmlNode.Attributes.Append(xmlAttKey);
             xmlNode.Attributes.Append(xmlAttId);
-            xmlTransactions.AppendChild(xmlNode);
+            xmlTransactions.DocumentElement.AppendChild(xmlNode);
             return xmlNode;
         }
 
