@@ -27,23 +27,26 @@ namespace BSPEverest.Tests
         }
 
         [Fact]
-        public void AddressList_HeadsWithThePartnerType_AndSplitsEachAddressIntoNumberedLines()
+        public void AddressList_FiltersOnCompany_HeadsWithThePartnerType_AndSplitsEachAddressIntoNumberedLines()
         {
             Connect();
 
-            XmlNode xmlList = Plugin.GetAddressList(Request())["ResponseData"]["List"];
+            XmlNode xmlList = Plugin.GetAddressList(Request(("MATCHNAME.CRITERIA", "Contains"), ("MATCHNAME.VALUE", "warehouse")))["ResponseData"]["List"];
 
             Assert.Equal("CUSTOMER", xmlList.FirstChild.Name);
-            Assert.Equal(new[] { "5 Dock Road", "Gate B", "Bay 7" }, Texts(xmlList, "ADDRESS[AddressCode='2']/*[starts-with(name(), 'Address') and name() != 'AddressCode']"));
+            Assert.Equal(new[] { "2" }, Texts(xmlList, "ADDRESS/AddressCode"));
+            Assert.Equal(new[] { "5 Dock Road", "Gate B", "Bay 7" }, Texts(xmlList, "ADDRESS/*[starts-with(name(), 'Address') and name() != 'AddressCode']"));
             Assert.Empty(xmlList.SelectNodes("ADDRESS/Address"));
         }
 
         [Fact]
-        public void ItemList_ListsTheItems()
+        public void ItemList_FiltersOnCode()
         {
             Connect();
 
-            Assert.Equal(new[] { "BOLT-10", "NUT-10", "WASHER-10" }, Texts(Plugin.GetItemList(Request()), "//List/Item/Code"));
+            XmlNode xmlResponse = Plugin.GetItemList(Request(("MATCHNAME.CRITERIA", "Range"), ("MATCHNAME.RANGEFROM", "N"), ("MATCHNAME.RANGETO", "Z")));
+
+            Assert.Equal(new[] { "NUT-10", "WASHER-10" }, Texts(xmlResponse, "//List/Item/Code"));
         }
 
         [Fact]
