@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Xml;
-using Obdalia.Int.Platform.BSPEverest;
 
 namespace BSPEverest.Tests
 {
