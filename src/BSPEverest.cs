@@ -670,12 +670,18 @@ namespace Obdalia.Int.Platform.BSPEverest
             {
                 string uId = _everestSession.Open(_sDatabaseServer, _sCompanyCode, _sUsername, _sPassword, DateTime.Today, _sWebsiteCode, _sJurisdiction, _sDepartment);
                 // When the Open result contains ERRORDETAILS, it is an error document, not a
-                // session id. The id stays empty and no exception is raised here. The failure
-                // shows up only when a later SDK call is made.
+                // session id. The id stays empty and the error is raised as "message, Everest
+                // Error Code: code".
                 if (!uId.Contains(XML_ELEMENT_ERRORDETAILS))
                 {
                     _sUid = uId;
                     _bIsConnOpen = true;
+                }
+                else
+                {
+                    XmlDocument xmlError = new XmlDocument();
+                    xmlError.LoadXml(uId);
+                    throw new Exception(string.Format(MSG_ERROR_EVEREST, xmlError.SelectSingleNode("//" + XML_ELEMENT_ERRORMESSAGE).InnerText, xmlError.SelectSingleNode("//" + XML_ELEMENT_ERRORCODE).InnerText));
                 }
             }
              

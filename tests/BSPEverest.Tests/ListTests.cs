@@ -86,13 +86,11 @@ namespace BSPEverest.Tests
         }
 
         [Fact]
-        public void RefusedLogin_AnswersConnection_ThenTheNextCallRaisesTheEverestError()
+        public void RefusedLogin_RaisesTheEverestErrorFromConnect()
         {
-            Connect("wrong");
+            Exception ex = Assert.Throws<Exception>(() => Connect("wrong"));
 
-            Exception ex = Assert.Throws<Exception>(() => Plugin.GetItemList(Request()));
-
-            Assert.StartsWith("<ErrorDetails><ErrorMessage>No open session", ex.Message);
+            Assert.Equal("Invalid user name or password, Everest Error Code: 2", ex.Message);
         }
 
         [Fact]
