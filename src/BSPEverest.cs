@@ -1166,8 +1166,7 @@ namespace Obdalia.Int.Platform.BSPEverest
 
         /// <summary>
         /// Returns whether a ShipToCode exists anywhere in the transaction. When it does, the
-        /// ShipToAddress under the first child is removed as a side effect, so ShipToAddress must
-        /// sit directly there.
+        /// transaction's ShipToAddress, if it has one, is removed as a side effect.
         /// </summary>
         private bool HasShipToCode(XmlNode xmlTxn)
         {
@@ -1176,7 +1175,11 @@ namespace Obdalia.Int.Platform.BSPEverest
                 return false;
             }
 
-            xmlTxn.FirstChild.RemoveChild(xmlTxn.SelectSingleNode(".//ShipToAddress"));
+            XmlNode xShipToAddress = xmlTxn.SelectSingleNode(".//ShipToAddress");
+            if (xShipToAddress != null)
+            {
+                xShipToAddress.ParentNode.RemoveChild(xShipToAddress);
+            }
             return true;
         }
 

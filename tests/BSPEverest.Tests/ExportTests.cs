@@ -6,7 +6,7 @@ namespace BSPEverest.Tests
 {
     public class ExportTests : PluginTest
     {
-        private const string SHIPTO_CODE = "<ShipToCode>2</ShipToCode><ShipToAddress />";
+        private const string SHIPTO_CODE = "<ShipToCode>2</ShipToCode>";
 
         private static string SalesOrder(string sCustomer, string sCustomerPO, string sShipTo, string sElement = "Transaction")
         {
