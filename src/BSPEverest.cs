@@ -1105,9 +1105,8 @@ namespace Obdalia.Int.Platform.BSPEverest
         }
 
         /// <summary>
-        /// Collects one entry for each LineItem, each taken from the first SO element in the
-        /// document. It returns an empty string when there is no LineItem. LineItems with no SO
-        /// element throw.
+        /// Collects one entry for each LineItem, each taken from that line's SO element. It
+        /// returns an empty string when there is no LineItem. LineItems with no SO element throw.
         /// </summary>
         private string GetSalesOrderNumber(XmlNode xmlTxn)
         {
@@ -1116,7 +1115,7 @@ namespace Obdalia.Int.Platform.BSPEverest
 
             foreach (XmlNode node in xmlTxn.SelectNodes("//LineItem"))
             {
-                lInvoice.Add(xmlTxn.SelectSingleNode("//SO").InnerText);
+                lInvoice.Add(node.SelectSingleNode("SO").InnerText);
               
             }
 

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using System.Xml;
 using Xunit;
@@ -70,6 +71,18 @@ namespace BSPEverest.Tests
 
             Assert.Equal(new[] { "Info|Sales order 5001 converted to sales invoice 9002|", "Info|Status OK|1" }, statuses);
             Assert.Equal(new[] { "50", "40" }, Texts(Import("09-9002"), "//LineItem/Quantity"));
+        }
+
+        [Fact]
+        public void Invoice_WhosePurchaseOrderLinesNameTwoSalesOrders_WarnsAndConvertsNoSalesOrder()
+        {
+            string sCompany = Path.Combine(Folder, "DEMO.xml");
+            File.WriteAllText(sCompany, File.ReadAllText(sCompany).Replace("<Price>0.08</Price><SO>5001</SO>", "<Price>0.08</Price><SO>5002</SO>"));
+
+            string[] statuses = Export(false, ConvertPurchase("Invoice", "3001", "<PurchaseConversion>YES</PurchaseConversion>" + Items((1, 50), (2, 40))));
+
+            Assert.Equal(new[] { "Warning|Multiple sales orders linked from purchase order; only one SO can be linked from a PO to convert on export|", "Info|Status OK|1" }, statuses);
+            Assert.DoesNotContain("09-9002", Texts(Plugin.GetTransactionList(Request()), "//TransactionKey"));
         }
 
         [Fact]
