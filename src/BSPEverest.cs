@@ -629,8 +629,7 @@ namespace Obdalia.Int.Platform.BSPEverest
 
                 OpenConnection();
 
-                // The id lists exist only after a TRANSACTIONKEY parameter has been parsed at
-                // least once on this instance.
+                // The id lists are empty unless this request's TRANSACTIONKEY parameter filled them.
                 if (_InvoiceTxnIds.Count > 0)
                 {
                     ImportSalesInvoices(xmlDoc);
@@ -697,6 +696,7 @@ namespace Obdalia.Int.Platform.BSPEverest
             {
                 _everestSession.Close(_sUid);
                 _sUid = string.Empty;
+                _bIsConnOpen = false;
             }
         }
         #endregion
@@ -948,7 +948,7 @@ namespace Obdalia.Int.Platform.BSPEverest
             }
             catch (Exception)
             {
-                return null;
+                throw;
             }
 
         }
@@ -2053,6 +2053,11 @@ namespace Obdalia.Int.Platform.BSPEverest
             _sDocumentEndDate = string.Empty;
             _sDocumentStartNumber = string.Empty;
             _sDocumentEndNumber = string.Empty;
+            _InvoiceTxnIds = new List<string>();
+            _PurchaseOrderTxnIds = new List<string>();
+            _SalesOrderTxnIds = new List<string>();
+            _ASN_SOTxnIds = new List<string>();
+            _ASN_InvTxnIds = new List<string>();
         }
 
         private void ReadRequestParams(XmlNode xmlRequest)
