@@ -1,4 +1,3 @@
-using System.IO;
 using System.Linq;
 using System.Xml;
 using Xunit;
@@ -76,8 +75,7 @@ namespace BSPEverest.Tests
         [Fact]
         public void Invoice_WhosePurchaseOrderLinesNameTwoSalesOrders_WarnsAndConvertsNoSalesOrder()
         {
-            string sCompany = Path.Combine(Folder, "DEMO.xml");
-            File.WriteAllText(sCompany, File.ReadAllText(sCompany).Replace("<Price>0.08</Price><SO>5001</SO>", "<Price>0.08</Price><SO>5002</SO>"));
+            EditCompany("<Price>0.08</Price><SO>5001</SO>", "<Price>0.08</Price><SO>5002</SO>");
 
             string[] statuses = Export(false, ConvertPurchase("Invoice", "3001", "<PurchaseConversion>YES</PurchaseConversion>" + Items((1, 50), (2, 40))));
 

@@ -97,8 +97,7 @@ namespace BSPEverest.Tests
         public void Password_NeverReachesTheLog()
         {
             string sPassword = Guid.NewGuid().ToString("N");
-            string sCompany = Path.Combine(Folder, "DEMO.xml");
-            File.WriteAllText(sCompany, File.ReadAllText(sCompany).Replace("Password=\"demo\"", $"Password=\"{sPassword}\""));
+            EditCompany("Password=\"demo\"", $"Password=\"{sPassword}\"");
 
             Connect(sPassword);
             Plugin.GetPartnerList(Request(("EVERESTPASSWORD", sPassword)));

@@ -37,6 +37,15 @@ namespace BSPEverest.Tests
             return doc.DocumentElement;
         }
 
+        /// <summary>
+        /// Replaces text in this test's copy of DEMO.xml, before it is first loaded.
+        /// </summary>
+        protected void EditCompany(string sOld, string sNew)
+        {
+            string sCompany = Path.Combine(Folder, "DEMO.xml");
+            File.WriteAllText(sCompany, File.ReadAllText(sCompany).Replace(sOld, sNew));
+        }
+
         protected XmlNode Connect(string sPassword = "demo")
         {
             return Plugin.Connect(Request(("SQLDATABASECONNECTION.SERVERNAME", Folder), ("Company Code", "DEMO"), ("EVERESTUSERNAME", "admin"), ("Everest Password", sPassword)));
