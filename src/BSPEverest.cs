@@ -708,10 +708,10 @@ namespace Obdalia.Int.Platform.BSPEverest
         private void ExportEverestTransaction(XmlNode xmlTxn)
         {
             XmlDocument xmlR = new XmlDocument();
-            string sDocausResponseId = string.Empty;
+            string sResponseDocumentNo = string.Empty;
             string sResponseStatusTxnKey = string.Empty;
             string sResponseNodeName = string.Empty;
-            string sEveresetError;
+            string sEverestError;
 
             string sTxnType = xmlTxn.Attributes[XML_ELEMENT_TRANSACTIONTYPE].InnerText;
 
@@ -772,9 +772,9 @@ namespace Obdalia.Int.Platform.BSPEverest
                 xmlR.LoadXml(sResponse);
                 // The created order's number is read from SalesDocument/DocumentNo in the SDK
                 // result. The result must have that root element.
-                sDocausResponseId = xmlR[sResponseNodeName]["DocumentNo"].InnerText;
+                sResponseDocumentNo = xmlR[sResponseNodeName]["DocumentNo"].InnerText;
 
-                WriteStatusElement(XML_FRAMEWORK_STATUS_SEVERITY_INFORMATION, "Status OK", sTxnType, (sResponseStatusTxnKey + sDocausResponseId), sDocausResponseId);
+                WriteStatusElement(XML_FRAMEWORK_STATUS_SEVERITY_INFORMATION, "Status OK", sTxnType, (sResponseStatusTxnKey + sResponseDocumentNo), sResponseDocumentNo);
             }
             else if (sTxnType == DOCUMENTTYPE_INVOICE_DISPLAY)
             {
@@ -787,24 +787,24 @@ namespace Obdalia.Int.Platform.BSPEverest
                 }
                 catch (Exception ex)
                 {
-                    sEveresetError = GetEverestError(ex.Message);
-                    if (string.IsNullOrEmpty(sEveresetError))
+                    sEverestError = GetEverestError(ex.Message);
+                    if (string.IsNullOrEmpty(sEverestError))
                     {
                         //In the event this is an unhandled exception, rethrow it back to the user for debugging.
                         throw ex;
                     }
                     else
                     {
-                        WriteStatusElement(XML_FRAMEWORK_STATUS_SEVERITY_ERROR, sEveresetError);
+                        WriteStatusElement(XML_FRAMEWORK_STATUS_SEVERITY_ERROR, sEverestError);
                         return;
                     }
                 }
 
                 // sResponseStatusTxnKey is still empty in this branch, so the key and the id both
                 // equal the purchase document number.
-                sDocausResponseId = xmlR["PurchaseDocument"]["DocumentNo"].InnerText;
+                sResponseDocumentNo = xmlR["PurchaseDocument"]["DocumentNo"].InnerText;
 
-                WriteStatusElement(XML_FRAMEWORK_STATUS_SEVERITY_INFORMATION, "Status OK", sTxnType, (sResponseStatusTxnKey + sDocausResponseId), sDocausResponseId);
+                WriteStatusElement(XML_FRAMEWORK_STATUS_SEVERITY_INFORMATION, "Status OK", sTxnType, (sResponseStatusTxnKey + sResponseDocumentNo), sResponseDocumentNo);
             }
             else if (sTxnType == DOCUMENTTYPE_ASN_DISPLAY)
             {
@@ -817,21 +817,21 @@ namespace Obdalia.Int.Platform.BSPEverest
                 }
                 catch (Exception ex)
                 {
-                    sEveresetError = GetEverestError(ex.Message);
-                    if (string.IsNullOrEmpty(sEveresetError))
+                    sEverestError = GetEverestError(ex.Message);
+                    if (string.IsNullOrEmpty(sEverestError))
                     {
                         //In the event this is an unhandled exception, rethrow it back to the user for debugging.
                         throw ex;
                     }
                     else
                     {
-                        WriteStatusElement(XML_FRAMEWORK_STATUS_SEVERITY_ERROR, sEveresetError);
+                        WriteStatusElement(XML_FRAMEWORK_STATUS_SEVERITY_ERROR, sEverestError);
                         return;
                     }
                 }
                 //new method parse out any returned invoice.
-                sDocausResponseId = xmlR["PurchaseDocument"]["DocumentNo"].InnerText;
-                WriteStatusElement(XML_FRAMEWORK_STATUS_SEVERITY_INFORMATION, "Status OK", sTxnType, (sResponseStatusTxnKey + sDocausResponseId), sDocausResponseId);
+                sResponseDocumentNo = xmlR["PurchaseDocument"]["DocumentNo"].InnerText;
+                WriteStatusElement(XML_FRAMEWORK_STATUS_SEVERITY_INFORMATION, "Status OK", sTxnType, (sResponseStatusTxnKey + sResponseDocumentNo), sResponseDocumentNo);
             }
 
         }
@@ -987,10 +987,10 @@ namespace Obdalia.Int.Platform.BSPEverest
             catch (Exception ex)
             {
                 LogTrace("Unable to add tracking number: " + ex.Message);
-                string sEveresetError = GetEverestError(ex.Message);
-                if (string.IsNullOrEmpty(sEveresetError))
+                string sEverestError = GetEverestError(ex.Message);
+                if (string.IsNullOrEmpty(sEverestError))
                 {
-                    sEveresetError = ex.Message;
+                    sEverestError = ex.Message;
                 }
 
                 string sMsg;
@@ -999,11 +999,11 @@ namespace Obdalia.Int.Platform.BSPEverest
                 // direct child of Shipment.
                 if (xmlShipmentNode["ShipmentTrackingNo"] == null)
                 {
-                    sMsg = "Unable to add tracking number, " + sEveresetError;
+                    sMsg = "Unable to add tracking number, " + sEverestError;
                 }
                 else
                 {
-                    sMsg = "Unable to add tracking number: " + xmlShipmentNode["ShipmentTrackingNo"].InnerText + ".  " + sEveresetError;
+                    sMsg = "Unable to add tracking number: " + xmlShipmentNode["ShipmentTrackingNo"].InnerText + ".  " + sEverestError;
                 }
                 WriteStatusElement(XML_FRAMEWORK_STATUS_SEVERITY_WARNING, sMsg);
 
@@ -1110,28 +1110,28 @@ namespace Obdalia.Int.Platform.BSPEverest
         /// </summary>
         private string GetSalesOrderNumber(XmlNode xmlTxn)
         {
-            List<string> lInvoice = new List<string>();
+            List<string> lSalesOrders = new List<string>();
             string sSO = string.Empty;
 
             foreach (XmlNode node in xmlTxn.SelectNodes("//LineItem"))
             {
-                lInvoice.Add(node.SelectSingleNode("SO").InnerText);
+                lSalesOrders.Add(node.SelectSingleNode("SO").InnerText);
               
             }
 
             // Check to make sure there is a SO
-            if (lInvoice.Count == 0)
+            if (lSalesOrders.Count == 0)
             {
                 return "";
             }
-            sSO = lInvoice[0];
+            sSO = lSalesOrders[0];
 
             //Check to make sure there isn't more then one SO (currently we don't support)
-            foreach (string sInvoice in lInvoice)
+            foreach (string sSalesOrder in lSalesOrders)
             {
                 // When two values differ, a warning is queued and an empty string is returned. The
                 // caller then skips the sales order step.
-                if (sSO != sInvoice) 
+                if (sSO != sSalesOrder) 
                 {
                     WriteStatusElement(XML_FRAMEWORK_STATUS_SEVERITY_WARNING, "Multiple sales orders linked from purchase order; only one SO can be linked from a PO to convert on export");
                     sSO = string.Empty;
