@@ -2470,7 +2470,7 @@ namespace Obdalia.Int.Platform.BSPEverest
                 }
                 catch
                 {
-                    WriteStatusElement(XML_FRAMEWORK_STATUS_SEVERITY_ERROR, $"Customer Number Missing from Request");
+                    WriteStatusElement(XML_FRAMEWORK_STATUS_SEVERITY_ERROR, "Customer Number Missing from Request");
                     return false;
                 }
                 //previously collected transaction records, filtered for transaction's customer
@@ -2524,7 +2524,7 @@ namespace Obdalia.Int.Platform.BSPEverest
                 XmlNode transactionList = GetTransactionList(responseXmlNode, true);
                 _ResponseStatusList = exportStatuses;
                 //comparing transactions by retreived PO numbers.
-                foreach(XmlNode transactionSync in transactionList.SelectNodes($"//ResponseData/Transactions/Transactions"))
+                foreach(XmlNode transactionSync in transactionList.SelectNodes("//ResponseData/Transactions/Transactions"))
                 {
                     // The dictionary is keyed on the TransactionID parsed as an int. A non-numeric
                     // id, or the same id appearing twice, throws. Either case is reported only as
@@ -2552,31 +2552,31 @@ namespace Obdalia.Int.Platform.BSPEverest
 
         private XmlNode GenerateTransactionSyncRequestXml(string transactionType)
         {
-            XmlDocument xCon = new XmlDocument();
+            XmlDocument xRequest = new XmlDocument();
 
             MemoryStream stream = new MemoryStream();
-            XmlTextWriter txtxCon2Text = new XmlTextWriter(stream, System.Text.Encoding.UTF8);
-            txtxCon2Text.WriteStartElement("TcBspFrameworkRequest");
-            txtxCon2Text.WriteStartElement("RequestSchema");
-            txtxCon2Text.WriteEndElement();
-            txtxCon2Text.WriteStartElement("ResponseSchema");
-            txtxCon2Text.WriteEndElement();
-            txtxCon2Text.WriteStartElement("RequestData");
-            txtxCon2Text.WriteAttributeString("Mode", RESPONSE_DATA_MODE_XML);
-            txtxCon2Text.WriteStartElement("Parameters");
-            txtxCon2Text.WriteStartElement("Parameter");
-            txtxCon2Text.WriteAttributeString("Type", XML_ELEMENT_TRANSACTION);
-            txtxCon2Text.WriteAttributeString("Name", FRAMEWORK_PARAM_DOCUMENT_TYPE);
-            txtxCon2Text.WriteString(transactionType);
-            txtxCon2Text.WriteEndElement();
-            txtxCon2Text.WriteEndElement();
-            txtxCon2Text.WriteEndElement();
-            txtxCon2Text.WriteEndElement();
-            txtxCon2Text.Flush();
+            XmlTextWriter writer = new XmlTextWriter(stream, Encoding.UTF8);
+            writer.WriteStartElement("TcBspFrameworkRequest");
+            writer.WriteStartElement("RequestSchema");
+            writer.WriteEndElement();
+            writer.WriteStartElement("ResponseSchema");
+            writer.WriteEndElement();
+            writer.WriteStartElement("RequestData");
+            writer.WriteAttributeString("Mode", RESPONSE_DATA_MODE_XML);
+            writer.WriteStartElement("Parameters");
+            writer.WriteStartElement("Parameter");
+            writer.WriteAttributeString("Type", XML_ELEMENT_TRANSACTION);
+            writer.WriteAttributeString("Name", FRAMEWORK_PARAM_DOCUMENT_TYPE);
+            writer.WriteString(transactionType);
+            writer.WriteEndElement();
+            writer.WriteEndElement();
+            writer.WriteEndElement();
+            writer.WriteEndElement();
+            writer.Flush();
             stream.Position = 0;
-            xCon.Load(stream);
+            xRequest.Load(stream);
 
-            return xCon;
+            return xRequest;
         }
         #endregion
         #region Logging & Error Handling
