@@ -1190,12 +1190,12 @@ namespace Obdalia.Int.Platform.BSPEverest
         private XmlNode ExportAddress(XmlNode xmlTxn)
         {
             XmlNode xAddress = xmlTxn.SelectSingleNode(".//Address");
-            XmlDocument rawResponse = new XmlDocument();
+            XmlDocument xmlTxnCopy = new XmlDocument();
             XmlDocument xDoc = new XmlDocument();
 
             eoAddress eoA = new eoAddress();
 
-            rawResponse.LoadXml(xmlTxn.OuterXml);
+            xmlTxnCopy.LoadXml(xmlTxn.OuterXml);
 
             LogTrace("ExportAddress();eoAddress.Create();" + xAddress.OuterXml + ";" + EverestConsts.enumAddressTypes.atCustomerShipping.ToString() + ";" + "true");
 
@@ -1207,13 +1207,13 @@ namespace Obdalia.Int.Platform.BSPEverest
 
             // InsertAfter needs CustomerCode to be a direct child of the first child of the copy.
             // Otherwise it throws.
-            rawResponse.DocumentElement.FirstChild.InsertAfter(rawResponse.CreateElement("ShipToCode"), rawResponse.SelectSingleNode(EVEREST_CUSTOMER));
+            xmlTxnCopy.DocumentElement.FirstChild.InsertAfter(xmlTxnCopy.CreateElement("ShipToCode"), xmlTxnCopy.SelectSingleNode(EVEREST_CUSTOMER));
 
-            rawResponse.SelectSingleNode("//ShipToCode").InnerText = xDoc.SelectSingleNode("//AddressCode").InnerText;
+            xmlTxnCopy.SelectSingleNode("//ShipToCode").InnerText = xDoc.SelectSingleNode("//AddressCode").InnerText;
             // This path assumes the copy's root is Transaction with a SalesDocument child.
-            rawResponse[XML_ELEMENT_TRANSACTION]["SalesDocument"].RemoveChild(rawResponse.SelectSingleNode("//ShipToAddress"));
+            xmlTxnCopy[XML_ELEMENT_TRANSACTION]["SalesDocument"].RemoveChild(xmlTxnCopy.SelectSingleNode("//ShipToAddress"));
             
-            return rawResponse.DocumentElement;
+            return xmlTxnCopy.DocumentElement;
         }
 
         #endregion
@@ -2517,11 +2517,11 @@ namespace Obdalia.Int.Platform.BSPEverest
 
                 // The synthetic request carries only a DOCUMENTTYPE parameter. Every transaction
                 // of that type is listed, with no account, number or date filter.
-                XmlNode responseXmlNode = GenerateTransactionSyncRequestXml(transactionType);
+                XmlNode requestXmlNode = GenerateTransactionSyncRequestXml(transactionType);
                 // The inner list writes a response of its own, which empties the status list. The
                 // statuses of the export written so far are put back after it.
                 List<XmlNode> exportStatuses = new List<XmlNode>(_ResponseStatusList);
-                XmlNode transactionList = GetTransactionList(responseXmlNode, true);
+                XmlNode transactionList = GetTransactionList(requestXmlNode, true);
                 _ResponseStatusList = exportStatuses;
                 //comparing transactions by retreived PO numbers.
                 foreach(XmlNode transactionSync in transactionList.SelectNodes("//ResponseData/Transactions/Transactions"))
